@@ -102,6 +102,53 @@ internal static partial class BymlReader
         return Byml.Of(BymlType.Array, items);
     }
 
+    private static Byml ReadMap(in Cursor c, Tables tables, int offset)
+    {
+        int count = CountAt(in c, offset);
+        var entries = new MapEntry[count];
+        // Each slot is a 24-bit key index, a type byte and a 4-byte value; the slots are sorted by key.
+        for (int i = 0; i < count; i++)
+        {
+            int slot = offset + ContainerHeaderSize + i * 8;
+            int key = c.U24(slot);
+            if (key >= tables.Keys.Length)
+                throw new InvalidDataException($"BYML map key {key} is past the end of the key table.");
+            ref var entry = ref entries[i];
+            entry.Key = tables.Keys[key];
+            entry.Type = (BymlType)c.U8(slot + 3);
+            entry.Value = c.I32(slot + 4);
+            entry.Node = ReadNode(in c, tables, entry.Value, entry.Type);
+            entry.FirstValue = tables.LastNodeFirstValue;
+        }
+
+        // The writer lays out a map's out-of-line data and its child containers in entry order,
+        // so the entries follow both their first values and their container offsets; inline
+        // entries, which the layout doesn't place, keep key order among themselves.
+        bool HasData(int i) => entries[i].FirstValue != int.MaxValue;
+        bool IsChild(int i) => IsContainerType(entries[i].Type);
+        int[] byData = Enumerable.Range(0, count).Where(HasData).OrderBy(i => entries[i].FirstValue).ToArray();
+        int[] byOffset = Enumerable.Range(0, count).Where(IsChild).OrderBy(i => entries[i].Value).ToArray();
+        var taken = new bool[count];
+        var map = new Dictionary<string, Byml>(count, StringComparer.Ordinal);
+        for (int step = 0, d = 0, o = 0, inline = 0; step < count; step++)
+        {
+            while (d < byData.Length && taken[byData[d]]) d++;
+            while (o < byOffset.Length && taken[byOffset[o]]) o++;
+            while (inline < count && (taken[inline] || HasData(inline) || IsChild(inline))) inline++;
+            int data = d < byData.Length ? byData[d] : count, child = o < byOffset.Length ? byOffset[o] : count;
+            // An entry in both orders waits until it heads both; of those ready, the first by key goes.
+            int next = Math.Min(inline, Math.Min(
+                data < count && (!IsChild(data) || data == child) ? data : count,
+                child < count && (!HasData(child) || data == child) ? child : count));
+            // Where the two orders disagree, neither head is ready. The container offsets stand: a
+            // cache hit leaves a container's first value out of its parent's.
+            if (next == count) next = child;
+            taken[next] = true;
+            map[entries[next].Key] = entries[next].Node;
+        }
+        return Byml.Of(BymlType.Map, map);
+    }
+
     private static Byml ReadHashMap(in Cursor c, Tables tables, int offset, bool wide)
     {
         int count = CountAt(in c, offset);
@@ -371,6 +418,53 @@ internal static partial class BymlReader
             return true;
         }
 
+        /// <summary>
+        /// Walks the map's entries in order. Where one doesn't match the document, the order that
+        /// does is found a step at a time, each step taking the first remaining entry that matches
+        /// at the current position, and the map is stored in that order. An entry further on is
+        /// taken only where it matches some of the document's values, so that entries with none
+        /// keep their places; one that failed is not tried again until the position moves.
+        /// </summary>
+        private bool Map(ReadOnlySpan<byte> data, Byml node)
+        {
+            var map = node.MapEntries;
+            var entries = map.ToArray();
+            int start = _position, startStamp = _stamp;
+            var failedAt = new int[entries.Length];
+            Array.Fill(failedAt, -1);
+            var order = new List<int>(entries.Length);
+            var taken = new bool[entries.Length];
+            bool reordered = false;
+            while (order.Count < entries.Length)
+            {
+                int i = 0, first = -1;
+                for (; i < entries.Length; i++)
+                {
+                    if (taken[i]) continue;
+                    if (first < 0) first = i;
+                    if (failedAt[i] == _position) continue;
+                    int at = _position, stamp = _stamp;
+                    if (Child(data, entries[i].Value) && (i == first || _position != at)) break;
+                    Rewind(at, stamp);
+                    failedAt[i] = at;
+                }
+                if (i == entries.Length)
+                {
+                    Rewind(start, startStamp);
+                    return false;
+                }
+                reordered |= i != order.Count;
+                taken[i] = true;
+                order.Add(i);
+            }
+            if (reordered)
+            {
+                map.Clear();
+                foreach (int i in order) map.Add(entries[i].Key, entries[i].Value);
+            }
+            return true;
+        }
+
         private void Rewind(int position, int stamp)
         {
             _position = position;
@@ -398,7 +492,8 @@ internal static partial class BymlReader
                             at = (at + prefix + alignment - 1) / alignment * alignment - prefix;
                     }
                     var value = node.Binary;
-                    if (at + prefix + value.Length > data.Length) return false;
+                    // The writer's padding is zeros, so a value found past other bytes is not this one.
+                    if (at + prefix + value.Length > data.Length || data[_position..at].ContainsAnyExcept((byte)0)) return false;
                     int length = _big ? BinaryPrimitives.ReadInt32BigEndian(data[at..])
                                       : BinaryPrimitives.ReadInt32LittleEndian(data[at..]);
                     if (length != value.Length
@@ -412,7 +507,7 @@ internal static partial class BymlReader
                     // 64-bit values sit on a four-byte boundary, so the position is rounded up
                     // before comparing.
                     at = at + 3 & ~3;
-                    if (at + 8 > data.Length) return false;
+                    if (at + 8 > data.Length || data[_position..at].ContainsAnyExcept((byte)0)) return false;
                     long actual = _big ? BinaryPrimitives.ReadInt64BigEndian(data[at..])
                                        : BinaryPrimitives.ReadInt64LittleEndian(data[at..]);
                     long wanted = node.Type switch

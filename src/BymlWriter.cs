@@ -510,6 +510,30 @@ internal static partial class BymlWriter
         staged.RemoveRange(floor, end - floor);
     }
 
+    // Lays out the slots of the map whose keys stand in Layout.Current: sorted by key index, with
+    // each entry's slot and each slot's entry, kept for the next map with the same keys.
+    private static void Reorder(Placement placement, Dictionary<string, Byml> map, int n)
+    {
+        var layout = placement.Layout;
+        if (layout.KeyIndexBySlot.Length < n)
+        {
+            var size = Math.Max(n, layout.KeyIndexBySlot.Length * 2);
+            layout.KeyIndexBySlot = new int[size];
+            layout.EntryAtSlot = new int[size];
+            layout.SlotOfEntry = new int[size];
+        }
+        for (var i = 0; i < n; i++)
+        {
+            layout.KeyIndexBySlot[i] = placement.Keys[layout.Current[i]];
+            layout.EntryAtSlot[i] = i;
+        }
+        Array.Sort(layout.KeyIndexBySlot, layout.EntryAtSlot, 0, n);
+        for (var slot = 0; slot < n; slot++)
+            layout.SlotOfEntry[layout.EntryAtSlot[slot]] = slot;
+        layout.Count = n;
+        layout.SeenKeys = layout.Current[..n];
+    }
+
     // An inline child's 4 bytes are its value, written now.
     // A container child is staged and placed once this container is written;
     // any other child refers to its value, which was already written out of line.

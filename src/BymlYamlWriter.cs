@@ -305,6 +305,71 @@ internal static partial class BymlYamlWriter
                 Scalar(node, anchor);
         }
 
+        // A scalar in the forms of BymlYamlLegacy.Emit; only an out-of-line node carries an anchor.
+        private void Scalar(Byml node, string? anchor)
+        {
+            switch (node.Type) {
+                case BymlType.String:
+                    Text(node.String, false, false);
+                    break;
+                case BymlType.Null:
+                    Add("null");
+                    break;
+                case BymlType.Bool:
+                    Add(node.Bool ? "true" : "false");
+                    break;
+                case BymlType.Int:
+                    Add(node.Int.ToString(CultureInfo.InvariantCulture));
+                    break;
+                case BymlType.UInt:
+                    Tagged("!u", anchor);
+                    Hex(node.UInt, "X");
+                    break;
+                case BymlType.Int64:
+                    Tagged("!l", anchor);
+                    Add(node.Int64.ToString(CultureInfo.InvariantCulture));
+                    break;
+                case BymlType.UInt64:
+                    Tagged("!ul", anchor);
+                    Hex(node.UInt64, "X");
+                    break;
+                case BymlType.Float:
+                    uint bits = BitConverter.SingleToUInt32Bits(node.Float);
+                    if (float.IsNaN(node.Float) && bits != BymlYamlLegacy.QuietNaN) {
+                        Tagged("!nan", anchor);
+                        Hex(bits, "X8");
+                    }
+                    else
+                        Real(node.Float.ToString("R", CultureInfo.InvariantCulture));
+                    break;
+                case BymlType.Double:
+                    ulong bits64 = BitConverter.DoubleToUInt64Bits(node.Double);
+                    if (double.IsNaN(node.Double) && bits64 != BymlYamlLegacy.QuietNaN64) {
+                        Tagged("!nan64", anchor);
+                        Hex(bits64, "X16");
+                    }
+                    else {
+                        Tagged("!f64", anchor);
+                        Real(node.Double.ToString("R", CultureInfo.InvariantCulture));
+                    }
+                    break;
+                case BymlType.Binary:
+                    Tagged("!!binary", anchor);
+                    Base64(node.Binary);
+                    break;
+                case BymlType.BinaryAligned:
+                    Tagged("!binary_aligned", anchor);
+                    Add("{Alignment: ");
+                    Hex((uint)node.BinaryAlignment, "X");
+                    Add(", Data: !!binary ");
+                    Base64(node.Binary);
+                    Add('}');
+                    break;
+                default:
+                    throw new InvalidOperationException($"{node.Type} has no YAML form.");
+            }
+        }
+
         private void Tagged(string tag, string? anchor)
         {
             Properties(anchor, tag);

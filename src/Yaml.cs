@@ -18,7 +18,7 @@ namespace BymlSharp;
 ///
 /// Layout: a container of at most a few scalar, non-string values prints on one
 /// line; everything else is written in block style.</remarks>
-static class BymlYaml
+static partial class BymlYaml
 {
     /// <summary>Falls back to the event-based writer when the direct writer
     /// declines the tree.</summary>
@@ -358,7 +358,7 @@ static partial class BymlYamlLegacy
 
     /// <summary>An untagged plain scalar resolves by the schema below; this
     /// form's own tags map onto the writer's types.</summary>
-    private static Byml FromScalar(Scalar s) => s.Tag.IsEmpty
+    internal static Byml FromScalar(Scalar s) => s.Tag.IsEmpty
         ? s.Style == ScalarStyle.Plain ? Resolve(s.Value) : Byml.From(s.Value)
         : s.Tag.Value switch
         {
