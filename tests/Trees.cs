@@ -14,7 +14,7 @@ internal static class Trees
         return Byml.Map(new Dictionary<string, Byml>
         {
             ["string"] = "plain text",
-            ["quoted"] = Byml.Array(["true", "0x10", "", "a: b"]),
+            ["quoted"] = Byml.Array(["true", "0x10", "", "a: b", "it's: quoted", "escaped\u001B\u0007\U0001F600"]),
             ["null"] = Byml.Null,
             ["bool"] = true,
             ["int"] = -7,

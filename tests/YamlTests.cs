@@ -40,6 +40,15 @@ public class YamlTests
         }
     }
 
+    [Fact]
+    public void ReadsHandWrittenQuotesDirectly()
+    {
+        const string yaml = "- 'it''s'\n- \"\\x41\\u00e9\\t\\\"\"\n";
+        var list = BymlYamlReader.Read(yaml);
+        Assert.Equal(["it's", "A\u00e9\t\""], list.AsArray.Select(item => item.String));
+        Assert.True(Trees.Same(BymlYamlLegacy.Read(yaml), list));
+    }
+
     [Theory]
     [InlineData("a: 1 # a comment\n", 1)]
     [InlineData("a: >\n  folded\n  text\n", "folded text\n")]
