@@ -183,11 +183,16 @@ internal static partial class BymlReader
                 return hit;
             }
 
+            // A container is cached only once its children are read, so a child that points back
+            // to an enclosing container is caught by the depth it reaches.
+            if (++tables.Depth > StackLimit)
+                throw new InvalidDataException($"BYML containers nest deeper than {StackLimit} levels.");
             // FirstValue is saved and reset so that LastNodeFirstValue records only this
             // container's lowest leaf offset; the outer minimum is restored afterwards.
             int outer = tables.FirstValue;
             tables.FirstValue = int.MaxValue;
             var node = ReadValue(in c, tables, value, type);
+            tables.Depth--;
             tables.SetNode(value, type, node);
             tables.LastNodeFirstValue = tables.FirstValue;
             tables.FirstValue = Math.Min(outer, tables.FirstValue);
@@ -312,6 +317,9 @@ internal static partial class BymlReader
         /// <summary>Lowest source offset read since the property was last cleared.</summary>
         public int FirstValue { get; set; }
         public int LastNodeFirstValue { get; set; }
+
+        /// <summary>How many containers are being read, each inside the one before.</summary>
+        public int Depth { get; set; }
     }
 
     /// <summary>Bounds-checked reads from the document in its byte order.</summary>
@@ -356,7 +364,7 @@ internal static partial class BymlReader
         {
             // Every read checks its bounds first, so malformed offsets raise InvalidDataException
             // rather than an index error.
-            if (at < 0 || length < 0 || at + length > _data.Length)
+            if (at < 0 || length < 0 || length > _data.Length - at)
                 throw new InvalidDataException($"BYML node runs past the end of the document: {length} bytes at 0x{at:X}.");
             return _data.Slice(at, length);
         }

@@ -166,6 +166,7 @@ internal static partial class BymlWriter
     {
         public int Containers;
         public int Values;
+        public int Depth;
     }
 
     public static byte[] Write(Byml root, int version, bool bigEndian, bool shareIdenticalContainers = false)
@@ -243,6 +244,9 @@ internal static partial class BymlWriter
         // each place it appears.
         if (node.IsContainer) census.Containers++;
         else if (!IsInline(node.Type)) census.Values++;
+        // Nothing deeper is written than the reader takes, and a container holding itself stops here.
+        if (node.IsContainer && ++census.Depth > StackLimit)
+            throw new InvalidOperationException($"BYML containers can nest at most {StackLimit} levels deep.");
         switch (node.Type)
         {
             case BymlType.Map:
@@ -261,6 +265,7 @@ internal static partial class BymlWriter
             case BymlType.String:
                 strings.Add(node.String); break;
         }
+        if (node.IsContainer) census.Depth--;
     }
 
     private static int WriteStringTable(Buffer buffer, string[] values)
@@ -560,6 +565,9 @@ internal static partial class BymlWriter
                 BymlType.Array => a.AsArray.Zip(b.AsArray).All(p => Equals(p.First, p.Second)),
                 BymlType.HashMap32 or BymlType.HashMap64 => a.AsHashMap.All(e => b.AsHashMap.TryGetValue(e.Key, out var other) && Equals(e.Value, other)),
                 BymlType.Binary or BymlType.BinaryAligned => a.BinaryAlignment == b.BinaryAlignment && a.Binary.AsSpan().SequenceEqual(b.Binary),
+                // Floats compare by their bits, so zeros of both signs and NaNs with other bits differ.
+                BymlType.Float => BitConverter.SingleToInt32Bits(a.Float) == BitConverter.SingleToInt32Bits(b.Float),
+                BymlType.Double => BitConverter.DoubleToInt64Bits(a.Double) == BitConverter.DoubleToInt64Bits(b.Double),
                 _ => Equals(a.Value, b.Value),
             };
         }

@@ -320,8 +320,10 @@ static partial class BymlYamlLegacy
                 {
                     var map = new Dictionary<ulong, Byml>();
                     while (!p.TryConsume<MappingEnd>(out _))
-                        map[Integer(p.Consume<Scalar>().Value)
-                            ?? throw Error(p.Current, "hash map keys must be integers")] = Parse(p, anchors);
+                    {
+                        var key = p.Consume<Scalar>();
+                        map[Integer(key.Value) ?? throw Error(key, "hash map keys must be integers")] = Parse(p, anchors);
+                    }
                     return Byml.HashMap(map, mapping.Tag.Value == "!h64");
                 }
 

@@ -49,6 +49,12 @@ public class BinaryTests
         Assert.Throws<InvalidOperationException>(() => Byml.From(1).ToBinary());
         Assert.Throws<InvalidOperationException>(() => new BymlFile(Byml.Map(), 0).Write());
         Assert.Throws<InvalidOperationException>(() => new BymlFile(Byml.Map(), 8).Write());
+
+        // As deep as the reader takes, and no deeper.
+        var deep = Byml.Array();
+        for (int depth = 1; depth < 128; depth++) deep = Byml.Array([deep]);
+        Assert.True(Trees.Same(deep, Byml.FromBinary(deep.ToBinary())));
+        Assert.Throws<InvalidOperationException>(() => Byml.Array([deep]).ToBinary());
     }
 
     public static TheoryData<string> RoundTrips => ["out of key order", "shared map", "shared Int64", "identical maps"];
@@ -130,5 +136,7 @@ public class BinaryTests
         Assert.Throws<InvalidDataException>(() => Byml.FromBinary(With(2, 0, 0)));
         Assert.Throws<InvalidDataException>(() => Byml.FromBinary(With(2, 8, 0)));
         Assert.Throws<InvalidDataException>(() => Byml.FromBinary(With(12, 0, 1, 0, 0)));
+        // The map's one entry made a map at the root's own offset.
+        Assert.Throws<InvalidDataException>(() => Byml.FromBinary(With(good[12] + 7, 0xC1, good[12], 0, 0, 0)));
     }
 }
