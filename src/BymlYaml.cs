@@ -5,8 +5,6 @@ namespace BymlSharp;
 /// <summary>
 /// YAML reader and writer for BYML nodes.
 /// </summary>
-#pragma warning disable
-
 internal static partial class BymlYaml
 {
     /// <summary>
@@ -14,7 +12,6 @@ internal static partial class BymlYaml
     /// leading-dot fraction, an optional exponent, and the inf or nan spellings in three cases.
     /// </summary>
     [GeneratedRegex(@"^([-+]?(\.[0-9]+|[0-9]+(\.[0-9]*)?)([eE][-+]?[0-9]+)?|[-+]?\.(inf|Inf|INF)|\.(nan|NaN|NAN))$")]
-    public static partial Regex DoubleRe { get; }
+    public static partial Regex FloatPattern { get; }
 
 }
-#pragma warning restore

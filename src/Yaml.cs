@@ -35,7 +35,7 @@ static partial class BymlYaml
     }
 }
 
-static partial class BymlYamlLegacy
+static class BymlYamlLegacy
 {
     // `oead-tool`'s binary tag; YAML 1.1 would resolve `!!binary` itself.
     internal const string BinaryTag = "tag:yaml.org,2002:binary";
@@ -397,7 +397,7 @@ static partial class BymlYamlLegacy
             n is < int.MinValue or > int.MaxValue ? Byml.From(n) : Byml.From((int)n),
         // Beyond `long`'s range, as an unsigned 64-bit value.
         _ when Integer(v) is { } n => Byml.From(n),
-        _ when FloatPattern().IsMatch(v) && Single(v) is { } n => Byml.From(n),
+        _ when BymlYaml.FloatPattern.IsMatch(v) && Single(v) is { } n => Byml.From(n),
         _ => Byml.From(v),
     };
 
@@ -482,7 +482,4 @@ static partial class BymlYamlLegacy
 
     private static YamlException Error(ParsingEvent at, string message) =>
         new(at.Start, at.End, message);
-
-    [System.Text.RegularExpressions.GeneratedRegex(@"^([-+]?(\.[0-9]+|[0-9]+(\.[0-9]*)?)([eE][-+]?[0-9]+)?|[-+]?\.(inf|Inf|INF)|\.(nan|NaN|NAN))$")]
-    private static partial System.Text.RegularExpressions.Regex FloatPattern();
 }
