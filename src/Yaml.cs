@@ -196,7 +196,7 @@ static class BymlYamlLegacy
     internal static bool Flow(Byml node) => node.Count <= FlowLimit
         && (node.Type switch
             {
-                BymlType.Array => (ICollection<Byml>)node.AsArray,
+                BymlType.Array => node.AsArray,
                 BymlType.Map => node.AsMap.Values,
                 _ => node.AsHashMap.Values,
             }).All(v => !v.IsContainer && v.Type is not (BymlType.String or BymlType.Binary or BymlType.BinaryAligned));
@@ -230,7 +230,7 @@ static class BymlYamlLegacy
         private readonly HashSet<Byml> _shared = new(ReferenceEqualityComparer.Instance);
         private readonly Dictionary<Byml, string> _names = new(ReferenceEqualityComparer.Instance);
 
-        public Anchors(Byml root)
+        public Anchors(Byml? root)
         {
             if (root != null) Count(root);
         }
