@@ -130,24 +130,22 @@ public sealed class Byml
     public static Byml Null { get; } = new(BymlType.Null, null);
     public static Byml Map(IDictionary<string, Byml>? entries = null)
     {
-        const int mapTypeByte = (int)BymlType.Map;
         // A caller's Dictionary is adopted as is, keeping its comparer and staying shared with the
         // caller; any other dictionary is copied with an ordinal comparer.
         Dictionary<string, Byml> backing = entries is Dictionary<string, Byml> reusable
             ? reusable
             : new Dictionary<string, Byml>(entries ?? new Dictionary<string, Byml>(), StringComparer.Ordinal);
 
-        return new((BymlType)mapTypeByte, backing);
+        return new(BymlType.Map, backing);
     }
 
 
     public static Byml Array(IEnumerable<Byml>? entries = null)
     {
-        const int arrayTypeByte = (int)BymlType.Array;
         // An existing List is kept by reference, so later changes by the caller show up in this
         // node; other sequences are copied.
         List<Byml> backing = entries is List<Byml> reusable ? reusable : [.. entries ?? System.Array.Empty<Byml>()];
-        return new((BymlType)arrayTypeByte, backing);
+        return new(BymlType.Array, backing);
     }
 
 

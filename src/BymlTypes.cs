@@ -24,7 +24,7 @@ public static class BymlVersion
     /// <summary>
     /// Kept equal to Latest so IsSupported accepts every version up to the newest one.
     /// </summary>
-    public const int Maximum = 7;
+    public const int Maximum = Latest;
 
     /// <summary>Returns whether the serializer can write <paramref name="version"/>.</summary>
     public static bool IsSupported(int version) =>
