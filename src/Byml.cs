@@ -12,7 +12,7 @@ public sealed class Byml
     private readonly object? _ref;
     private readonly long _bits;
 
-    /// <summary>Transient write marker.</summary>
+    /// <summary>The reader's replay stamps each container it walks; 0 means not yet walked.</summary>
     internal int VisitStamp;
 
 
