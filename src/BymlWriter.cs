@@ -462,7 +462,7 @@ internal static partial class BymlWriter
                     WriteChild(buffer, placement, items[i], pos);
                 }
                 break;
-            case { } t when t is BymlType.HashMap32 or BymlType.HashMap64:
+            case BymlType.HashMap32 or BymlType.HashMap64:
                 var entries = node.HashEntries;
                 var keys = new ulong[entries.Count];
                 var values = new Byml[entries.Count];
@@ -472,7 +472,7 @@ internal static partial class BymlWriter
                 // hash key.
                 Array.Sort(keys, values);
                 AddHeader(buffer, node.Type, keys.Length);
-                var wide = t == BymlType.HashMap64;
+                var wide = node.Type == BymlType.HashMap64;
                 for (int i = 0; i < keys.Length; i++)
                 {
                     // A 32-bit hash key is truncated to its low 32 bits.
@@ -542,14 +542,14 @@ internal static partial class BymlWriter
     // An inline child's 4 bytes are its value, written now.
     // A container child is staged and placed once this container is written;
     // any other child refers to its value, which was already written out of line.
-    private static void WriteChild(Buffer buffer, Placement at, Byml child, int patchAt)
+    private static void WriteChild(Buffer buffer, Placement placement, Byml child, int patchAt)
     {
-        if (Inline(buffer, child, at.StringTable, at.Strings, patchAt))
+        if (Inline(buffer, child, placement.StringTable, placement.Strings, patchAt))
             return;
         if (child.IsContainer)
-            at.Staged.Add((patchAt, child));
+            placement.Staged.Add((patchAt, child));
         else
-            buffer.SetI32(patchAt, at.Values[child]);
+            buffer.SetI32(patchAt, placement.Values[child]);
     }
 
     // A node is hashed and compared in full, deterministically, so two byte-identical containers agree.
