@@ -278,10 +278,10 @@ internal static partial class BymlWriter
         AddHeader(buffer, BymlType.StringTable, values.Length);
         // Offsets are relative to the table header: 4 header bytes plus one 4-byte offset per
         // string and one more marking the end. For 2 strings the first string starts at 16.
-        var stroff = 4 + (values.Length + 1) * 4;
+        var stroff = ContainerHeaderSize + (values.Length + 1) * 4;
         buffer.AddI32(stroff);
         foreach (var value in values)
-            buffer.AddI32(stroff = stroff + (Encoding.UTF8.GetByteCount(value) + 1));
+            buffer.AddI32(stroff += Encoding.UTF8.GetByteCount(value) + 1);
         foreach (var value in values)
         {
             buffer.AddUtf8(value);
