@@ -148,7 +148,7 @@ internal static partial class BymlYamlWriter
         {
             if (node.Type == BymlType.Array) {
                 var items = node.ArrayItems;
-                if (items.Count > 8)
+                if (items.Count > BymlYamlLegacy.FlowLimit)
                     return false;
                 foreach (Byml child in items) {
                     if (!FlowItem(child))
@@ -160,7 +160,7 @@ internal static partial class BymlYamlWriter
 
             if (node.Type == BymlType.Map) {
                 var entries = node.MapEntries;
-                if (entries.Count > 8)
+                if (entries.Count > BymlYamlLegacy.FlowLimit)
                     return false;
                 foreach (Byml child in entries.Values) {
                     if (!FlowItem(child))
@@ -172,7 +172,7 @@ internal static partial class BymlYamlWriter
 
             // Every type that is not an array or a map reaching here is a hash map.
             var hashEntries = node.HashEntries;
-            if (hashEntries.Count > 8)
+            if (hashEntries.Count > BymlYamlLegacy.FlowLimit)
                 return false;
             foreach (Byml child in hashEntries.Values) {
                 if (!FlowItem(child))
