@@ -10,7 +10,7 @@ namespace BymlSharp;
 /// <summary>
 /// Reads the internal binary form: header, table offsets, then a node at a time.
 /// </summary>
-internal static partial class BymlReader
+internal static class BymlReader
 {
     private const int StackLimit = 128;
     private const int HeaderSize = 16;
@@ -374,7 +374,7 @@ internal static partial class BymlReader
     /// Walks a read tree in placement order and checks its out-of-line values against the
     /// document they came from.
     /// </summary>
-    private sealed partial class Replay(bool big)
+    private sealed class Replay(bool big)
     {
         private int _position;
 

@@ -4,7 +4,7 @@ using System.Text;
 
 namespace BymlSharp;
 
-internal static partial class BymlWriter
+internal static class BymlWriter
 {
     private const int StackLimit = 128;
 

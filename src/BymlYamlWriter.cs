@@ -8,14 +8,14 @@ using System.IO;
 namespace BymlSharp;
 
 /// <summary>Direct native YAML emitter. Returns null when a value cannot be written this way.</summary>
-internal static partial class BymlYamlWriter
+internal static class BymlYamlWriter
 {
     /// <summary>
     /// Thrown anywhere in a write to abandon the whole document; TryWrite turns it into a null
     /// result so the caller can use another writer.
     /// </summary>
     private sealed class Unsupported : Exception;
-    private sealed partial class Writer : IDisposable
+    private sealed class Writer : IDisposable
     {
         private static readonly string NewLine = Environment.NewLine;
         // Flow strings have different quote rules, and this keeps shared string pools from becoming unbounded.
