@@ -172,8 +172,7 @@ internal static class BymlReader
 
     private static Byml ReadNode(in Cursor c, Tables tables, int value, BymlType type)
     {
-        bool cacheable = IsContainerType(type);
-        if (cacheable)
+        if (IsContainerType(type))
         {
             // A cache hit reads no bytes, so it clears LastNodeFirstValue and leaves FirstValue
             // for the enclosing container unchanged.
