@@ -98,7 +98,7 @@ internal static class BymlReader
         // bytes past the type bytes.
         int values = types + (count + 3 & ~3);
         for (int i = 0; i < count; i++)
-            items.Add(ReadNode(in c, tables, c.I32(values + i * 4), (BymlType)c.U8(types + i)));
+            items.Add(ReadNode(in c, tables, c.I32(values + i * 4), TypeAt(in c, types + i)));
         return Byml.Of(BymlType.Array, items);
     }
 
@@ -115,7 +115,7 @@ internal static class BymlReader
                 throw new InvalidDataException($"BYML map key {key} is past the end of the key table.");
             ref var entry = ref entries[i];
             entry.Key = tables.Keys[key];
-            entry.Type = (BymlType)c.U8(slot + 3);
+            entry.Type = TypeAt(in c, slot + 3);
             entry.Value = c.I32(slot + 4);
             entry.Node = ReadNode(in c, tables, entry.Value, entry.Type);
             entry.FirstValue = tables.LastNodeFirstValue;
@@ -165,7 +165,7 @@ internal static class BymlReader
             int value = c.I32(entry + (wide ? 8 : 4));
             // A repeated hash overwrites the earlier entry, so the map can hold fewer entries than
             // the count says.
-            entries[hash] = ReadNode(in c, tables, value, (BymlType)c.U8(types + i));
+            entries[hash] = ReadNode(in c, tables, value, TypeAt(in c, types + i));
         }
         return Byml.Of(wide ? BymlType.HashMap64 : BymlType.HashMap32, entries);
     }
